@@ -37,7 +37,7 @@ public static class SafePatch
         // considered.
         foreach (var method in patchClass.GetMethods(any))
         {
-            var infos = method.GetFromMethod();
+            var infos = HarmonyMethodExtensions.GetFromMethod(method);
             if (infos == null || infos.Count == 0) continue;
             // A method may carry several [HarmonyPatch] attributes; merging folds type, name and
             // argument list into one target description.
