@@ -114,6 +114,10 @@ namespace EvdeVo
                 // bounds are world-space boxes taken after the yaw is applied, so a yaw of 90
                 // swaps which prefab side W and D act on.
                 var scale = new Vector3(sizeW / want.size.x, sizeH / want.size.y, sizeD / want.size.z);
+                // localScale works on the part's own sides: turned nearer to 90 than to 0, its x
+                // side lies along world z, so the x and z factors trade places.
+                var side = go.transform.localRotation * new Vector3(1f, 0f, 0f);
+                if (Mathf.Abs(side.z) > Mathf.Abs(side.x)) scale = new Vector3(scale.z, scale.y, scale.x);
                 go.transform.localScale = Vector3.Scale(go.transform.localScale, scale);
 
                 // centre the part on x/z and raise it so its lowest rendered point sits on centreY
