@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -44,6 +45,9 @@ namespace EvdeVo.Tests
             ward.OnProjectileHit();
             generator.OnProjectileHit();
             Assert.Equal(100f, ward.GetFuel());
+            // Setting the fuel is skipped too, not only hidden by the full read.
+            ward.SetFuel(0f);
+            Assert.Equal(100f, Traverse.Create(ward).Field("m_fuel").GetValue<float>());
             Assert.Equal(generator.m_maxFuel - generator.m_fuelPerDamage, generator.GetFuel());
         }
 
