@@ -25,6 +25,8 @@ internal static class Program
             if (words.Length == 0) continue;
             s_placed.RemoveAll(delegate(Piece p) { return p == null; });
             Piece last = s_placed.Count > 0 ? s_placed[s_placed.Count - 1] : null;
+            Switch[] switches = last != null ? last.GetComponentsInChildren<Switch>(true) : new Switch[0];
+            Switch sw = switches.Length > 0 ? switches[0] : null;
             System.Console.WriteLine("> " + line.Trim());
             switch (words[0])
             {
@@ -45,7 +47,6 @@ internal static class Program
                 case "hover":
                     if (last == null) { System.Console.WriteLine("nothing placed"); break; }
                     player.m_hoveringPiece = last;
-                    Switch sw = last.GetComponentsInChildren<Switch>(true).Length > 0 ? last.GetComponentsInChildren<Switch>(true)[0] : null;
                     ShieldGenerator gen = last.gameObject.GetComponent<ShieldGenerator>();
                     if (sw != null) System.Console.WriteLine("switch: " + sw.GetHoverText());
                     if (gen != null) System.Console.WriteLine("generator: " + gen.GetHoverText());
@@ -54,8 +55,7 @@ internal static class Program
                     System.Console.WriteLine("highlighted: " + wnt.m_highlighted);
                     break;
                 case "interact":
-                    Switch[] switches = last != null ? last.GetComponentsInChildren<Switch>(true) : new Switch[0];
-                    System.Console.WriteLine(switches.Length > 0 ? "interact: " + switches[0].Interact() : "nothing to use");
+                    System.Console.WriteLine(sw != null ? "interact: " + sw.Interact() : "nothing to use");
                     break;
                 case "hit":
                     ShieldGenerator hit = last != null ? last.gameObject.GetComponent<ShieldGenerator>() : null;
