@@ -12,7 +12,6 @@ internal static class Program
 
     private static void Main()
     {
-        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         GameStart.Run();
