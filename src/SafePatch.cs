@@ -32,16 +32,19 @@ public static class SafePatch
         const BindingFlags any =
             BindingFlags.Static | BindingFlags.Public |
             BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        // A [HarmonyPatch] on the class gives the defaults (type, name) that each method's own
+        // attributes complete or override.
+        var classInfo = HarmonyMethod.Merge(HarmonyMethodExtensions.GetFromType(patchClass));
 
         // DeclaredOnly keeps inherited statics out, so only the patch class's own methods are
         // considered.
         foreach (var method in patchClass.GetMethods(any))
         {
             var infos = HarmonyMethodExtensions.GetFromMethod(method);
-            if (infos == null || infos.Count == 0) continue;
+            if ((infos == null || infos.Count == 0) && classInfo.declaringType == null) continue;
             // A method may carry several [HarmonyPatch] attributes; merging folds type, name and
-            // argument list into one target description.
-            var info = HarmonyMethod.Merge(infos);
+            // argument list into one target description, over the class's.
+            var info = classInfo.Merge(HarmonyMethod.Merge(infos));
 
             var isPrefix = method.GetCustomAttribute<HarmonyPrefix>() != null;
             var isPostfix = method.GetCustomAttribute<HarmonyPostfix>() != null;

@@ -184,10 +184,25 @@ namespace EvdeVo.Tests
             private static bool Gone() { return true; }
         }
 
+        // The class names the target; its methods complete it or take it as it is.
+        [HarmonyPatch(typeof(Target), nameof(Target.Other))]
+        private static class ClassTargetPatches
+        {
+            [HarmonyPostfix]
+            private static void Other(ref int __result) { __result = 4; }
+
+            [HarmonyPatch(nameof(Target.Third)), HarmonyPostfix]
+            private static void Third(ref int __result) { __result = 6; }
+        }
+
         private class Target
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public static int Value() { return 1; }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            public static int Other() { return 3; }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            public static int Third() { return 5; }
         }
 
         [Fact]
@@ -197,6 +212,9 @@ namespace EvdeVo.Tests
             Assert.Equal(1, SafePatch.Apply(new Harmony("tests.safepatch"), typeof(TestPatches), warnings.Add));
             Assert.Equal(2, Target.Value());
             Assert.Equal("TestPatches: Target.Gone not found (game update?) - Gone is OFF.", Assert.Single(warnings));
+            Assert.Equal(0, SafePatch.Apply(new Harmony("tests.classtarget"), typeof(ClassTargetPatches), warnings.Add));
+            Assert.Equal(4, Target.Other());
+            Assert.Equal(6, Target.Third());
         }
     }
 }
