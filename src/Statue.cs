@@ -211,8 +211,9 @@ namespace EvdeVo
                 var tris = new List<int>();
                 foreach (var face in groups[g]) {
                     var a = verts[face[0]]; var b = verts[face[1]]; var c = verts[face[2]];
-                    // face normal from the flipped positions
-                    var n = Vector3.Cross(Flip(b - a), Flip(c - a)).normalized;
+                    // face normal from the flipped positions; the mirror turns the winding, so the
+                    // corners are taken in reverse to keep it pointing out
+                    var n = Vector3.Cross(Flip(c - a), Flip(b - a)).normalized;
                     int baseIndex = pos.Count;
                     float ax = Mathf.Abs(n.x), ay = Mathf.Abs(n.y), az = Mathf.Abs(n.z);
                     // the two axes a flat face spans, for the texture projection
@@ -225,10 +226,10 @@ namespace EvdeVo
                         else if (ax >= az) uv.Add(new Vector2(q.z, q.y));
                         else uv.Add(new Vector2(q.x, q.y));
                     }
-                    // A face with k corners yields k-2 triangles, all sharing its first corner. A
-                    // quad gives (0,1,2) and (0,2,3).
+                    // A face with k corners yields k-2 triangles, all sharing its first corner and
+                    // wound in reverse for the mirror. A quad gives (0,2,1) and (0,3,2).
                     for (int i = 1; i + 1 < face.Length; i++) {         // fan
-                        tris.Add(baseIndex); tris.Add(baseIndex + i); tris.Add(baseIndex + i + 1);
+                        tris.Add(baseIndex); tris.Add(baseIndex + i + 1); tris.Add(baseIndex + i);
                     }
                 }
                 subTris.Add(tris.ToArray());
@@ -243,12 +244,13 @@ namespace EvdeVo
             mesh.SetVertices(pos);
             mesh.SetNormals(nrm);
             mesh.SetUVs(0, uv);
-            // Tangents are derived from the normals and UVs, so both must be set before this call.
-            mesh.RecalculateTangents();
             // There is one submesh per group in first-seen order, matching the material array
             // index.
             mesh.subMeshCount = subTris.Count;
             for (int i = 0; i < subTris.Count; i++) mesh.SetTriangles(subTris[i], i);
+            // Tangents are derived from the triangles, normals and UVs, so all must be set before
+            // this call.
+            mesh.RecalculateTangents();
             mesh.RecalculateBounds();
 
             // material per group: either a prefab name, a "#rrggbb" flat colour, or the

@@ -385,6 +385,7 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) { m_vertices = new List<Vector3>(inVertices); }
         public void SetNormals(List<Vector3> inNormals) { m_normals = new List<Vector3>(inNormals); }
+        public Vector3[] normals { get { return m_normals.ToArray(); } }
         public void SetUVs(int channel, List<Vector2> uvs) { m_uvs[channel] = new List<Vector2>(uvs); }
         public void SetTriangles(int[] triangles, int submesh) { m_triangles[submesh] = (int[])triangles.Clone(); }
         public int[] GetTriangles(int submesh) { return (int[])m_triangles[submesh].Clone(); }

@@ -95,8 +95,10 @@ namespace EvdeVo.Tests
             GameObject go = Statue.Load(obj, "a:#ff0000; b:#00ff00", Find);
             Mesh mesh = go.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(2, mesh.subMeshCount);
-            Assert.Equal(new[] { 0, 1, 2, 0, 2, 3, 4, 5, 6, 4, 6, 7, 4, 7, 8 }, mesh.GetTriangles(0));
-            Assert.Equal(new[] { 9, 10, 11 }, mesh.GetTriangles(1));
+            // Mirrored z: the winding turns and the normal of a face that fronts +z points to -z.
+            Assert.Equal(new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6, 4, 8, 7 }, mesh.GetTriangles(0));
+            Assert.Equal(new[] { 9, 11, 10 }, mesh.GetTriangles(1));
+            Assert.Equal(-1f, mesh.normals[0].z);
             Assert.Equal(2f, mesh.bounds.size.y);
             Material[] mats = go.GetComponent<MeshRenderer>().sharedMaterials;
             Assert.Equal(new Color(0f, 1f, 0f, 1f), ((Texture2D)mats[0].GetTexture("_MainTex")).GetPixels()[0]);
