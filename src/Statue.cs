@@ -60,7 +60,7 @@ namespace EvdeVo
                 // than skipping the part.
                 float sizeW = F(size[0]), sizeH = size.Length > 1 ? F(size[1]) : sizeW;
                 float sizeD = size.Length > 2 ? F(size[2]) : sizeW;
-                float centreY = F(f[2]);
+                float bottomY = F(f[2]);
                 float yaw = f.Length > 3 ? F(f[3]) : 0f;
 
                 var go = Object.Instantiate(src, model.transform, false);
@@ -93,17 +93,17 @@ namespace EvdeVo
                 go.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
 
                 // scale each axis so the enabled renderers' bounds match the target box
-                Bounds want = default; bool have = false;
+                Bounds measured = default; bool have = false;
                 foreach (var mr in go.GetComponentsInChildren<MeshRenderer>(true)) {
                     // Renderers switched off above are skipped, so worn or snow variants never
                     // widen the measured box.
                     if (!mr.enabled) continue;
-                    if (!have) { want = mr.bounds; have = true; }
-                    else want.Encapsulate(mr.bounds);
+                    if (!have) { measured = mr.bounds; have = true; }
+                    else measured.Encapsulate(mr.bounds);
                 }
                 // A zero-thin axis would divide by zero in the scale below, so such parts are
                 // dropped like invisible ones.
-                if (!have || want.size.x < 0.0001f || want.size.y < 0.0001f || want.size.z < 0.0001f) {
+                if (!have || measured.size.x < 0.0001f || measured.size.y < 0.0001f || measured.size.z < 0.0001f) {
                     Plugin.Warn($"statue part {src.name}: no visible mesh.");
                     Object.DestroyImmediate(go);
                     continue;
@@ -113,27 +113,27 @@ namespace EvdeVo
                 // 2 x 1 x 2 with a target of 1.9, 0.22, 1.9 gets a factor of 0.95, 0.22, 0.95. The
                 // bounds are world-space boxes taken after the yaw is applied, so a yaw of 90
                 // swaps which prefab side W and D act on.
-                var scale = new Vector3(sizeW / want.size.x, sizeH / want.size.y, sizeD / want.size.z);
+                var scale = new Vector3(sizeW / measured.size.x, sizeH / measured.size.y, sizeD / measured.size.z);
                 // localScale works on the part's own sides: turned nearer to 90 than to 0, its x
                 // side lies along world z, so the x and z factors trade places.
                 var side = go.transform.localRotation * new Vector3(1f, 0f, 0f);
                 if (Mathf.Abs(side.z) > Mathf.Abs(side.x)) scale = new Vector3(scale.z, scale.y, scale.x);
                 go.transform.localScale = Vector3.Scale(go.transform.localScale, scale);
 
-                // centre the part on x/z and raise it so its lowest rendered point sits on centreY
-                Bounds have2 = default; have = false;
+                // centre the part on x/z and raise it so its lowest rendered point sits on bottomY
+                Bounds placed = default; have = false;
                 foreach (var mr in go.GetComponentsInChildren<MeshRenderer>(true)) {
                     if (!mr.enabled) continue;
-                    if (!have) { have2 = mr.bounds; have = true; }
-                    else have2.Encapsulate(mr.bounds);
+                    if (!have) { placed = mr.bounds; have = true; }
+                    else placed.Encapsulate(mr.bounds);
                 }
                 // The bounds are measured again because scaling moves the pivot-relative offset.
                 // The lowest rendered point, not the centre, lands on the listed y. For example,
                 // if min.y is -0.1 and y is 0.52, the part is raised by 0.62.
-                var place = new Vector3(-have2.center.x, centreY - have2.min.y, -have2.center.z);
+                var place = new Vector3(-placed.center.x, bottomY - placed.min.y, -placed.center.z);
                 go.transform.localPosition += place;
-                Plugin.Note($"statue part {src.name} -> {sizeW}x{sizeH}x{sizeD} m at y={centreY} " +
-                            $"(prefab bounds {(want.size).ToString("F2")})");
+                Plugin.Note($"statue part {src.name} -> {sizeW}x{sizeH}x{sizeD} m at y={bottomY} " +
+                            $"(prefab bounds {measured.size.ToString("F2")})");
                 n++;
             }
             // The half-built root is destroyed before throwing so no empty object is left in the
@@ -344,9 +344,9 @@ namespace EvdeVo
                 if (m.HasProperty(c)) m.SetColor(c, Color.black);
 
             // moss, snow, rust, gloss map and emission switched off
-            foreach (var f2 in new[] { "_MossAlpha", "_SnowAlpha", "_RustAlpha",
-                                       "_UseGlossmap", "_EmissionEnabled" })
-                if (m.HasProperty(f2)) m.SetFloat(f2, 0f);
+            foreach (var prop in new[] { "_MossAlpha", "_SnowAlpha", "_RustAlpha",
+                                         "_UseGlossmap", "_EmissionEnabled" })
+                if (m.HasProperty(prop)) m.SetFloat(prop, 0f);
             return m;
         }
 
@@ -374,7 +374,7 @@ namespace EvdeVo
                             val = m.GetColor(pname).ToString();
                         else if (type == UnityEngine.Rendering.ShaderPropertyType.Vector)
                             val = m.GetVector(pname).ToString();
-                        else val = m.GetFloat(pname).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        else val = m.GetFloat(pname).ToString(CultureInfo.InvariantCulture);
                     } catch { }
                     sb.Append("\n  ").Append(pname).Append(" (").Append(type).Append(") = ").Append(val);
                 }
@@ -495,11 +495,11 @@ namespace EvdeVo
             // An unreadable tint returns the prefab's shared material untouched.
             if (!ColorUtility.TryParseHtmlString("#" + tint, out var col)) return piece;
             // The tint is applied to a copy, so the prefab's shared material is not altered.
-            var m2 = new Material(piece);
-            m2.name = piece.name + "_ward_" + tint;
-            if (m2.HasProperty("_Color")) m2.color = col;
-            if (m2.HasProperty("_EmissionColor")) m2.SetColor("_EmissionColor", Color.black);
-            return m2;
+            var tinted = new Material(piece);
+            tinted.name = piece.name + "_ward_" + tint;
+            if (tinted.HasProperty("_Color")) tinted.color = col;
+            if (tinted.HasProperty("_EmissionColor")) tinted.SetColor("_EmissionColor", Color.black);
+            return tinted;
         }
 
         private static bool s_dumped;
