@@ -75,7 +75,7 @@ namespace EvdeVo
                     "Also stop creature spawns and raids from starting inside the dome.");
 
                 SafePatch.Apply(new Harmony(PluginGuid), typeof(Patches),
-                    new SafePatch.Logger(delegate(string msg) { Logger.LogWarning(msg); }), null);
+                    delegate(string msg) { Logger.LogWarning(msg); });
                 Logger.LogInfo("EvdeVo " + PluginVersion + " loaded.");
             }
             catch (Exception ex)
@@ -457,10 +457,10 @@ namespace EvdeVo
 
             // Hide the ward from the hammer's list for non-admins; PlacePiece below refuses
             // placement anyway. m_availablePieces is either a HashSet or a list per category.
-            private static readonly System.Reflection.FieldInfo s_availField =
-                HarmonyLib.AccessTools.Field(typeof(PieceTable), "m_availablePieces");
-            private static readonly System.Reflection.FieldInfo s_availByCatField =
-                HarmonyLib.AccessTools.Field(typeof(PieceTable), "m_availablePiecesByCategory");
+            private static readonly FieldInfo s_availField =
+                AccessTools.Field(typeof(PieceTable), "m_availablePieces");
+            private static readonly FieldInfo s_availByCatField =
+                AccessTools.Field(typeof(PieceTable), "m_availablePiecesByCategory");
             private static bool s_availWarned;
 
             [HarmonyPatch(typeof(PieceTable), "UpdateAvailable")]
@@ -485,7 +485,7 @@ namespace EvdeVo
                     if (byCat == null && s_availByCatField != null) byCat = s_availByCatField.GetValue(__instance) as List<List<Piece>>;
                     if (byCat != null)
                         foreach (List<Piece> list in byCat)
-                            removed += list.RemoveAll(new Predicate<Piece>(delegate(Piece p) { return p == ward; }));
+                            removed += list.RemoveAll(delegate(Piece p) { return p == ward; });
                     if (set == null && byCat == null && !s_availWarned)
                     {
                         s_availWarned = true;
