@@ -62,8 +62,7 @@ namespace EvdeVo
                 TextureScale = Config.Bind("Ward", "TextureScale", 3f, new ConfigDescription(
                     "How many times the borrowed texture repeats per metre on the statue (higher = finer grain).",
                     new AcceptableValueRange<float>(0.25f, 10f)));
-                StatueMaterials = Config.Bind("Ward", "StatueMaterials",
-                    "plinth:#5a5651,0,0.15; ring:#c9a24a,0.9,0.6; handle:#6b4a2b,0,0.2; wrap:#3a2a1c,0,0.1; head:#4a4e55,0.85,0.45; cap:#c9a24a,0.9,0.6",
+                StatueMaterials = Config.Bind("Ward", "StatueMaterials", EvdeVo.Statue.DefaultMaterials,
                     "For ward_statue.obj, groups separated by ';': group:#rrggbb[,metallic,smoothness] for a plain colour, or group:prefab[:materialNameContains] to borrow a vanilla material.");
                 Resources = Config.Bind("Ward", "Resources", "Stone:10,Wood:5",
                     "Build cost, Item:amount pairs separated by commas (admins only build it, so keep it cheap).");
