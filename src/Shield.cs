@@ -1,4 +1,4 @@
-// Shield.cs - what the Eikthyr ward actually does.
+// Shield.cs - what the ward actually does.
 //
 // The ward is a placed ShieldGenerator. This file makes it behave like a ward:
 // a configured radius, no fuel use, its own hover text, and a configurable
@@ -259,11 +259,11 @@ internal static class Shield
                 s_vanilla[id] = v0;
             }
             // Hidden keeps the vanilla warps here; hiding is done by SetData.
-            var hide = Plugin.DomeLook.Value == Shield.Look.Clear;
+            var clear = Plugin.DomeLook.Value == Look.Clear;
             for (var i = 0; i < Warps.Length; i++)
             {
                 var f = AccessTools.Field(t, Warps[i]);
-                if (f != null) f.SetValue(fx, Convert.ChangeType(hide ? 0f : v0[i], f.FieldType));
+                if (f != null) f.SetValue(fx, Convert.ChangeType(clear ? 0f : v0[i], f.FieldType));
             }
         }
         catch (Exception e) { Plugin.Warn("dome look apply: " + e.Message); }
@@ -273,6 +273,6 @@ internal static class Shield
     private static bool SetData(ShieldGenerator __0)
     {
         // A non-ward generator, or any look other than Hidden, always runs the original.
-        return Plugin.DomeLook.Value != Shield.Look.Hidden || !IsWard(__0);
+        return Plugin.DomeLook.Value != Look.Hidden || !IsWard(__0);
     }
 }
